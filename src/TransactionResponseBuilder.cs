@@ -298,13 +298,13 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         }
 
         /// <summary>
-        /// The pattern captures the capital letters right after "TOTALT" and any whitespace. In
-        /// "TOTALT       116,00 SEK" the digits come first, so the group is empty.
+        /// The pattern captures the first run of capital letters after "TOTALT" on the same line, so
+        /// in "TOTALT       116,00 SEK" the amount is passed over and "SEK" is read.
         /// </summary>
         public CurrencyCode GetCurrencyCodeFromReceipt(string receipt) 
         {
             //search for regexes in receipts, ie. "TOTALT       116,00 SEK", str.
-            string pattern = @".*TOTALT\s*([A-Z]*)";
+            string pattern = @".*TOTALT.*?([A-Z]+)";
             //iterate over these matches, in case of multiple regexes found, for now we only collect the first occurance
             foreach (Match m in Regex.Matches(receipt, pattern)) {
                 //if an exception is thrown log it

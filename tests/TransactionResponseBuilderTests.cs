@@ -81,6 +81,15 @@ namespace VerifoneNordic.Tests
         }
 
         [Fact]
+        public void CurrencyIsReadFromTheTotalLine()
+        {
+            Assert.Equal(CurrencyCode.SEK, builder.GetCurrencyCodeFromReceipt("KVITTO\nTOTALT       116,00 SEK\nVISA"));
+            Assert.Equal(CurrencyCode.EUR, builder.GetCurrencyCodeFromReceipt("TOTALT 9,50 EUR"));
+            Assert.Equal(CurrencyCode.LOCAL, builder.GetCurrencyCodeFromReceipt("KVITTO\nSUMMA 116,00 SEK"));
+            Assert.Equal(CurrencyCode.LOCAL, builder.GetCurrencyCodeFromReceipt("TOTALT       116,00 USD"));
+        }
+
+        [Fact]
         public void VerificationMethodTenderTypeAndTransactionTypeAreMapped()
         {
             var signed = builder.BuildSuccessfulTransactionResponse(Approved(Vim.TransactionType.REVERSAL, Vim.AuthenticationMethod.SIGNATURECAPTURE, "Maestro"));
