@@ -137,6 +137,32 @@ namespace MelveDex.Engine.Domain.Services
     {
         void AddSetting(Setting setting);
     }
+
+    /// <summary>
+    /// The engine's side of the settings: it keeps them in the order added, and the values that a
+    /// user enters for them.
+    /// </summary>
+    public class SettingsService : ISettingsService
+    {
+        public List<Setting> Settings { get; } = new List<Setting>();
+
+        public void AddSetting(Setting setting)
+        {
+            Settings.Add(setting);
+        }
+
+        /// <summary>
+        /// Runs the setting's validator on the value and keeps the value only when it answers true.
+        /// </summary>
+        public bool SetValue(SettingType type, object value)
+        {
+            var setting = Settings.Find(s => s.Type == type);
+            if (!setting.Validator(value))
+                return false;
+            setting.Value = value;
+            return true;
+        }
+    }
 }
 
 namespace MelveDex.Engine.Domain.ExternalAccessoryManagement
@@ -166,6 +192,7 @@ namespace MelveDex.Engine.Domain.ExternalAccessoryManagement
             IsVisible = isVisible;
             IsRequired = isRequired;
             IsReadOnly = isReadOnly;
+            Value = defaultValue;
         }
 
         public SettingType Type { get; }
@@ -176,5 +203,10 @@ namespace MelveDex.Engine.Domain.ExternalAccessoryManagement
         public bool IsVisible { get; }
         public bool IsRequired { get; }
         public bool IsReadOnly { get; }
+
+        /// <summary>
+        /// The default value until the engine keeps a value that a user entered.
+        /// </summary>
+        public object Value { get; set; }
     }
 }
