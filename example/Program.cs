@@ -44,7 +44,7 @@ static void Print(string title, TransactionResponse response)
         var value = property.GetValue(response);
         if (value is AmountBreakdown amounts)
         {
-            Console.WriteLine($"  {property.Name}: total {amounts.TotalAmount}, tip {amounts.TipAmount}, {amounts.CurrencyCode}");
+            Console.WriteLine($"  {property.Name}: total {amounts.TotalAmount}, tip {amounts.TipAmount}, cashback {amounts.CashbackAmount}, {amounts.CurrencyCode}");
         }
         else if (value is Receipt receipt)
         {

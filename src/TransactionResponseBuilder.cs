@@ -221,9 +221,9 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
         }
 
         /// <summary>
-        /// A zero amount is treated as absent and leaves the property at its default. Cashback goes
-        /// into TipAmount, and a nonzero tip then overwrites it. For example, cashback 20 and tip 5
-        /// give TipAmount 5; cashback 20 and tip 0 give TipAmount 20.
+        /// A zero amount is treated as absent and leaves the property at its default. Cashback and
+        /// tip go into their own properties, so cashback 20 and tip 5 give CashbackAmount 20 and
+        /// TipAmount 5.
         /// </summary>
         private AmountBreakdown CreateAmountBreakdown(global::Verifone.Vim.Api.Results.TransactionResult result)
         {
@@ -235,7 +235,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
             }
             if (result.CashbackAmount != 0) 
             {
-                amountBreakdown.TipAmount = result.CashbackAmount;
+                amountBreakdown.CashbackAmount = result.CashbackAmount;
             }
             if (result.TipAmount != 0) 
             {

@@ -33,6 +33,7 @@ namespace MelveDex.Engine.Domain.EFT
     {
         public decimal TotalAmount { get; set; }
         public decimal TipAmount { get; set; }
+        public decimal CashbackAmount { get; set; }
         public CurrencyCode CurrencyCode { get; set; }
     }
 

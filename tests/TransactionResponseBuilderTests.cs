@@ -51,18 +51,17 @@ namespace VerifoneNordic.Tests
         }
 
         [Fact]
-        public void CashbackGoesIntoTipAmountAndANonzeroTipOverwritesIt()
+        public void CashbackAndTipAreReportedApart()
         {
             var result = Approved();
             result.AuthorizedAmount = 116m;
             result.CashbackAmount = 20m;
             result.TipAmount = 5m;
             var response = builder.BuildSuccessfulTransactionResponse(result);
-            Assert.Equal(116m, response.AmountBreakdown.TotalAmount);
-            Assert.Equal(5m, response.AmountBreakdown.TipAmount);
+            Assert.Equal((116m, 5m, 20m), (response.AmountBreakdown.TotalAmount, response.AmountBreakdown.TipAmount, response.AmountBreakdown.CashbackAmount));
 
             result.TipAmount = 0m;
-            Assert.Equal(20m, builder.BuildSuccessfulTransactionResponse(result).AmountBreakdown.TipAmount);
+            Assert.Equal(0m, builder.BuildSuccessfulTransactionResponse(result).AmountBreakdown.TipAmount);
         }
 
         [Fact]
