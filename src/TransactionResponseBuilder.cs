@@ -49,8 +49,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                 transactionResponse.CardIssuer = result.PaymentInstrumentData.CardData.PaymentBrand;
             }
 
-            var receipts = result.Receipts;
-            CreateReceipts(receipts, transactionResponse);
+            CreateReceipts(result.Receipts, transactionResponse);
 
             // Only the first receipt is searched for the currency. Receipts must not be null,
             // because CreateReceipts iterates them first.
@@ -105,8 +104,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                 transactionResponse.CardIssuer = result.PaymentInstrumentData.CardData.PaymentBrand;
             }
             
-            var receipts = result.Receipts;
-            CreateReceipts(receipts, transactionResponse);
+            CreateReceipts(result.Receipts, transactionResponse);
 
             if(result.Receipts.Count != 0)
             {
@@ -150,8 +148,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                     transactionResponse.CardIssuer = result.PaymentInstrumentData.CardData.PaymentBrand;
                 }
                 
-                var receipts = result.Receipts;
-                CreateReceipts(receipts, transactionResponse);
+                CreateReceipts(result.Receipts, transactionResponse);
 
                 if(result.Receipts.Count != 0) 
                 {
@@ -186,8 +183,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Nordic
                     transactionResponse.CardIssuer = result.PaymentInstrumentData.CardData.PaymentBrand;
                 }
                 
-                    var receipts = result.Receipts;
-                    CreateReceipts(receipts, transactionResponse);
+                    CreateReceipts(result.Receipts, transactionResponse);
                     if(result.Receipts.Count != 0) 
                     {
                     transactionResponse.AmountBreakdown.CurrencyCode = GetCurrencyCodeFromReceipt(result.Receipts[0].Content.Text.PlainText);
